@@ -10,6 +10,7 @@ using Xunit;
 // stubs/prepare builds into out/; DISPLAY must name a running X server.
 public class Jobs : IDisposable {
     static readonly string Out = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."));
+    static readonly string ReleaseKey = Path.Combine(Out, "..", "stubs", "release.pem");
     readonly string root = Path.Combine(Path.GetTempPath(), "adr-" + Guid.NewGuid().ToString("N"));
     readonly string app, game;
     Process server;
@@ -53,14 +54,14 @@ public class Jobs : IDisposable {
 
     [Fact]
     public void StartsTheInstalledBuildWhenItIsCurrent() {
-        Install("game-1.1.0"); Serve("game-1.1.0", Path.Combine(Out, "..", "stubs", "release.pem"));
+        Install("game-1.1.0"); Serve("game-1.1.0", ReleaseKey);
         Assert.Contains("already current 1.1.0", Launch());
         Assert.False(File.Exists(game + ".previous"));
     }
 
     [Fact]
     public void AppliesAVerifiedUpdateAndWaitsForTheNewClient() {
-        Install("game-1.0.0"); Serve("game-1.1.0", Path.Combine(Out, "..", "stubs", "release.pem"));
+        Install("game-1.0.0"); Serve("game-1.1.0", ReleaseKey);
         string log = Launch();
         Assert.Contains("verified and applied 1.1.0", log);
         Assert.Contains("new client ready", log);
@@ -70,7 +71,7 @@ public class Jobs : IDisposable {
 
     [Fact]
     public void RollsBackABuildThatNeverGetsReady() {
-        Install("game-1.0.0"); Serve("game-broken", Path.Combine(Out, "..", "stubs", "release.pem"));
+        Install("game-1.0.0"); Serve("game-broken", ReleaseKey);
         Assert.Contains("rollback after launch failure", Launch());
         Assert.Equal(new Version(1, 0, 0), Release.VersionOf(game));
     }
