@@ -194,8 +194,7 @@ class Launcher : Form {
         string backup = game + ".previous";
         try {
             ShowState("Загружаем версию " + release.Version + "…", 0);
-            Uri package = new Uri(update, release.Name); bool small = false;
-            Get(package, small, delegate (Stream s) {
+            Get(new Uri(update, release.Name), false, delegate (Stream s) {
                 Release.CopyVerified(release, s, stage, delegate (int pc) { ShowState("Обновление " + release.Version + "     " + pc + "%", pc); });
             });
             ShowState("Проверка пройдена. Устанавливаем…", 100);
